@@ -1,0 +1,10 @@
+namespace CynoRia.Enums
+{
+    public enum ConnectionState
+    {
+        Connected,
+        Disconnected,
+        NoSubscription,
+        Offline
+    }
+}

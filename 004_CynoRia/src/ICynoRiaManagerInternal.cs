@@ -1,0 +1,8 @@
+using CynoRia.Enums;
+
+namespace CynoRia;
+
+internal interface ICynoRiaManagerInternal
+{
+    void SetConnectionState(ConnectionState connectionState);
+}
