@@ -24,10 +24,12 @@ namespace BankingBrowser.Services
 
         private readonly IAbLog _log;
         private readonly HttpClient _httpClient;
+        private readonly string _apiBaseUrl;
 
-        public HackCheckService(IAbLog log)
+        public HackCheckService(IAbLog log, string apiBaseUrl = ApiBaseUrl)
         {
             _log = log;
+            _apiBaseUrl = apiBaseUrl;
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.Add("User-Agent", UserAgent);
             // When the 20-second timeout expires, HttpClient throws TaskCanceledException, which
@@ -46,7 +48,7 @@ namespace BankingBrowser.Services
             {
                 // Escaping encodes characters such as "@" and "+" so the address stays a single
                 // path segment.
-                var url = ApiBaseUrl + Uri.EscapeDataString(email);
+                var url = _apiBaseUrl + Uri.EscapeDataString(email);
                 var response = await _httpClient.GetAsync(url).ConfigureAwait(false);
 
                 // A 404 means no breaches, not an error. It must be checked before

@@ -1,0 +1,7 @@
+namespace BankingBrowser.Interfaces
+{
+    public interface IDownloadLocationService
+    {
+        string? SelectDownloadPath(string suggestedFileName, string initialDirectory);
+    }
+}

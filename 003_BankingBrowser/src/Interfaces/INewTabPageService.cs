@@ -1,0 +1,8 @@
+namespace BankingBrowser.Interfaces
+{
+    public interface INewTabPageService
+    {
+        string BuildNewTabPageHtml(string customBackgroundImagePath);
+        string BuildFallbackNewTabPageHtml();
+    }
+}

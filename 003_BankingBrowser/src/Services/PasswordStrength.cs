@@ -1,0 +1,10 @@
+namespace BankingBrowser.Services
+{
+    public enum PasswordStrength
+    {
+        Weak,
+        Medium,
+        Strong,
+        VeryStrong
+    }
+}
