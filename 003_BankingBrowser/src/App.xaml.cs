@@ -4,10 +4,14 @@ using System.Windows;
 using AbCommons.Helpers;
 using AbCommons.Models;
 using AbCommons.Models.Enums;
+using AbLanguage;
+using AbLanguage.Model;
 using AbLog.Commons;
 using AbLog.Commons.Interfaces;
 using BankingBrowser.Model;
 using BankingBrowser.Services;
+using BankingBrowser.ViewModel.ViewModels;
+using Easy.MessageHub;
 using MinoDor;
 
 namespace BankingBrowser
@@ -19,12 +23,19 @@ namespace BankingBrowser
         public static bool IsChipVersion =>
             AbstractApplication.AppInformation?.Purpose == Purpose.Chip;
 
+        // The view models of the main window and its panels, created at start.
+        public static MainWindowViewModel MainWindowViewModel { get; private set; }
+        public static SettingsViewModel SettingsViewModel { get; private set; }
+        public static PasswordGeneratorViewModel PasswordGeneratorViewModel { get; private set; }
+        public static BreachCheckViewModel BreachCheckViewModel { get; private set; }
+        public static FavoritesViewModel FavoritesViewModel { get; private set; }
+        public static HistoryViewModel HistoryViewModel { get; private set; }
+        public static DownloadViewModel DownloadViewModel { get; private set; }
+        public static WhitelistViewModel WhitelistViewModel { get; private set; }
+
         private IAbLog _log;
-        private WhitelistService _whitelistService;
-        private TelemetryService _telemetryService;
-        private DownloadLocationService _downloadLocationService;
-        private HackCheckService _hackCheckService;
-        private PasswordGeneratorService _passwordGeneratorService;
+        private IMessageHub _messageHub;
+        private Language _language;
 
         /// <summary>The program's own application information; this build is a trial.</summary>
         private static AppInformation CreateAppInformation()
@@ -54,11 +65,27 @@ namespace BankingBrowser
             Settings = SettingsMigrationService.LoadSettingsAtStartup(
                 settingsPath, appInformation, (message, ex) => _log.Error(message, ex));
 
-            _whitelistService = new WhitelistService(Settings, _log);
-            _telemetryService = new TelemetryService(_log);
-            _downloadLocationService = new DownloadLocationService();
-            _hackCheckService = new HackCheckService(_log);
-            _passwordGeneratorService = new PasswordGeneratorService();
+            _language = new Language(
+                new[] { new LanguageMeta("en-US", "English"), new LanguageMeta("de-DE", "Deutsch") },
+                Settings.Language);
+            AbstractApplication.Language = _language;
+
+            _messageHub = new MessageHub();
+            var whitelistService = new WhitelistService(Settings, _log);
+            var telemetryService = new TelemetryService(_log);
+
+            SettingsViewModel = new SettingsViewModel(appInformation, Settings, _log, _language, _messageHub,
+                telemetryService, null);
+            PasswordGeneratorViewModel = new PasswordGeneratorViewModel(new PasswordGeneratorService(), Settings, _log,
+                telemetryService);
+            BreachCheckViewModel = new BreachCheckViewModel(new HackCheckService(_log), _messageHub, _log, telemetryService);
+            FavoritesViewModel = new FavoritesViewModel(Settings, _messageHub, _log, telemetryService);
+            HistoryViewModel = new HistoryViewModel(_messageHub, Settings, _log);
+            DownloadViewModel = new DownloadViewModel(_messageHub, Settings, _log);
+            WhitelistViewModel = new WhitelistViewModel(whitelistService, _messageHub, _log, telemetryService, Settings);
+            var guidedTour = new GuidedTourViewModel(_messageHub, Settings, _log, _language);
+            MainWindowViewModel = new MainWindowViewModel(_log, _messageHub, whitelistService, telemetryService,
+                new NewTabPageService(), new DownloadLocationService(), Settings, guidedTour, _language, appInformation);
         }
     }
 }

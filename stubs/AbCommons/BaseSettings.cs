@@ -26,10 +26,10 @@ namespace AbCommons.Models
         public int Version { get; set; }
         public string Language { get; set; }
         public bool IsAutomaticUpdateEnabled { get; set; } = true;
-        public double MainWindowWidth { get; set; } = 1280;
-        public double MainWindowHeight { get; set; } = 800;
-        public double MainWindowLeft { get; set; }
-        public double MainWindowTop { get; set; }
+        public double? MainWindowWidth { get; set; }
+        public double? MainWindowHeight { get; set; }
+        public double? MainWindowLeft { get; set; }
+        public double? MainWindowTop { get; set; }
         public bool IsMainWindowMaximized { get; set; }
         public bool ReplaceSettingsOnRestart { get; set; }
         public bool IsFirstStart { get; set; } = true;

@@ -222,7 +222,7 @@ public sealed class BreachCheckViewModel : BaseViewModel
 
                 // The domain is kept out of the log on purpose; only the action is recorded.
                 _log?.Info("CMD: Open breach site from detail panel [domain redacted]");
-                _messageHub.Publish(new NavigateToUrl(url, openNewTab: true));
+                _messageHub.Publish(new NavigateToUrl(url, openInNewTab: true));
             },
             _ => SelectedBreach != null && !string.IsNullOrWhiteSpace(SelectedBreach.Domain));
 

@@ -220,7 +220,7 @@ namespace BankingBrowser.ViewModel.ViewModels
             if (string.IsNullOrWhiteSpace(url))
                 return;
             _log?.Info($"CMD: Open link in new tab: {url}");
-            _messageHub.Publish(new NavigateToUrl(url, NewTab: true));
+            _messageHub.Publish(new NavigateToUrl(url, openInNewTab: true));
         }
 
         internal void OnWebViewPopupRequested(Guid requestId)

@@ -350,13 +350,13 @@ namespace BankingBrowser.ViewModel.ViewModels
         {
             if (string.IsNullOrWhiteSpace(url)) return;
             var existing = _allBookmarks.FirstOrDefault(b => b.Url.Equals(url, StringComparison.OrdinalIgnoreCase));
-            if (existing == null)
-                return;
+            if (existing != null)
+                _allBookmarks.Remove(existing);
 
-            _allBookmarks.Remove(existing);
-            // RemoveAll also clears any case-variant duplicates in the stored list.
-            _settings.Bookmarks.RemoveAll(b => b.Url.Equals(url, StringComparison.OrdinalIgnoreCase));
-            _settings.Save();
+            // RemoveAll also clears any case-variant duplicates in the stored list. The stored list
+            // is searched even before the panel has loaded, so the toolbar star can remove too.
+            if (_settings.Bookmarks.RemoveAll(b => b.Url.Equals(url, StringComparison.OrdinalIgnoreCase)) > 0)
+                _settings.Save();
         }
 
         private static void EnsureFaviconUrl(Bookmark bm)

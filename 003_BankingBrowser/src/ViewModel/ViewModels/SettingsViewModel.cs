@@ -1,4 +1,3 @@
-using AbCommons.Interfaces;
 using AbCommons.Models;
 using MinoDor.ViewModel.ViewModels.Settings;
 using AbLanguage;

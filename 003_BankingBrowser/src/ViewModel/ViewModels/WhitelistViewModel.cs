@@ -643,7 +643,7 @@ namespace BankingBrowser.ViewModel.ViewModels
 
             var url = entry.GetNavigateUrl();
             _log?.Info("CMD: Navigate to whitelist entry: " + url);
-            _messageHub.Publish(new NavigateToUrl(url, updateHistory: true));
+            _messageHub.Publish(new NavigateToUrl(url, openInNewTab: true));
         }
 
         private void OnSelectedEntryPropertyChanged(object sender, PropertyChangedEventArgs e)

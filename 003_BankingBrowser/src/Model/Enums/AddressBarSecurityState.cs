@@ -1,0 +1,9 @@
+namespace BankingBrowser.Model.Enums
+{
+    public enum AddressBarSecurityState
+    {
+        Internal,
+        Secure,
+        Insecure
+    }
+}

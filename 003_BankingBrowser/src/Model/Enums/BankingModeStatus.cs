@@ -1,0 +1,8 @@
+namespace BankingBrowser.Model.Enums
+{
+    public enum BankingModeStatus
+    {
+        Inactive,
+        Active
+    }
+}
