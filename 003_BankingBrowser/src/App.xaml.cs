@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using AbCommons.Helpers;
@@ -8,6 +9,8 @@ using AbLanguage;
 using AbLanguage.Model;
 using AbLog.Commons;
 using AbLog.Commons.Interfaces;
+using AbRegistration;
+using AbRegistration.ViewModel;
 using BankingBrowser.Model;
 using BankingBrowser.Services;
 using BankingBrowser.ViewModel.ViewModels;
@@ -52,7 +55,7 @@ namespace BankingBrowser
             };
         }
 
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
 
@@ -70,12 +73,19 @@ namespace BankingBrowser
                 Settings.Language);
             AbstractApplication.Language = _language;
 
+            // The registration runs before any window of the program; without it the program ends.
+            if (!await AbRegistrationFacade.ComposeAsync(appInformation, new CultureInfo(_language.SelectedLanguage.LanguageName)))
+            {
+                Shutdown();
+                return;
+            }
+
             _messageHub = new MessageHub();
             var whitelistService = new WhitelistService(Settings, _log);
             var telemetryService = new TelemetryService(_log);
 
             SettingsViewModel = new SettingsViewModel(appInformation, Settings, _log, _language, _messageHub,
-                telemetryService, null);
+                telemetryService, RegistrationViewModel.Instance.User?.Email);
             PasswordGeneratorViewModel = new PasswordGeneratorViewModel(new PasswordGeneratorService(), Settings, _log,
                 telemetryService);
             BreachCheckViewModel = new BreachCheckViewModel(new HackCheckService(_log), _messageHub, _log, telemetryService);

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using AbApi.Model.DataTransferObjects;
+using RegistrationApi = AbApi.Model.Api.RegistrationApi;
 using AbCommons.Helper;
 using AbCommons.Models;
 using AbRegistration.Model.Api;
