@@ -1,0 +1,55 @@
+// Stand-in for the maker's AlbeLix helper library (not served by any registry): the clock, the
+// argument guard and the internet check that CynoRia calls.
+using System;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Threading.Tasks;
+
+namespace AlbeLix.Helpers
+{
+    public static class DateTimeProvider
+    {
+        private static Func<DateTime> _utcNow = () => DateTime.UtcNow;
+
+        public static DateTime UtcNow => _utcNow();
+
+        /// <summary>Replaces the clock, e.g. in a test; null restores the system clock.</summary>
+        public static void SetUtcNow(Func<DateTime> utcNow)
+        {
+            _utcNow = utcNow ?? (() => DateTime.UtcNow);
+        }
+    }
+
+    public static class Guard
+    {
+        public static void ThrowIfNull(object value, string parameterName)
+        {
+            if (value == null)
+            {
+                throw new ArgumentNullException(parameterName);
+            }
+        }
+    }
+}
+
+namespace AlbeLix.Interfaces
+{
+    public interface IInternetHelper
+    {
+        Task<bool> IsOnline();
+    }
+}
+
+namespace AlbeLix
+{
+    using AlbeLix.Interfaces;
+
+    /// <summary>Online when a network interface is up.</summary>
+    public sealed class InternetHelper : IInternetHelper
+    {
+        public Task<bool> IsOnline()
+        {
+            return Task.FromResult(NetworkInterface.GetIsNetworkAvailable());
+        }
+    }
+}
