@@ -12,7 +12,9 @@ using AbLog.Commons.Interfaces;
 using AbRegistration;
 using AbRegistration.ViewModel;
 using BankingBrowser.Model;
+using BankingBrowser.Model.Messages;
 using BankingBrowser.Services;
+using BankingBrowser.View.Windows;
 using BankingBrowser.ViewModel.ViewModels;
 using Easy.MessageHub;
 using MinoDor;
@@ -96,6 +98,13 @@ namespace BankingBrowser
             var guidedTour = new GuidedTourViewModel(_messageHub, Settings, _log, _language);
             MainWindowViewModel = new MainWindowViewModel(_log, _messageHub, whitelistService, telemetryService,
                 new NewTabPageService(), new DownloadLocationService(), Settings, guidedTour, _language, appInformation);
+
+            // Restricted builds send the user to the buy screen (a stand-in that answers unpaid).
+            _messageHub.Subscribe<ShowBuyScreen>(_ => Dispatcher.Invoke(() => Billing.BuyScreen.Show(MainWindow)));
+
+            MainWindow = new MainWindow { DataContext = MainWindowViewModel };
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            MainWindow.Show();
         }
     }
 }
