@@ -119,5 +119,26 @@ namespace BankingBrowser.Tests
             Assert.True(settings.BlockPopups);
             Assert.Equal(path, settings.FilePath);
         }
+        [Fact]
+        public void An_imported_legacy_file_is_backed_up_and_written_to_the_settings_but_an_unknown_one_is_refused()
+        {
+            TestApp.Use(Purpose.Full);
+            using var folder = new TempFolder();
+            string source = folder.File("export.mbbs");
+            File.WriteAllText(source, LegacyJson);
+            string target = folder.File("settings.json");
+
+            AppSettings imported = SettingsMigrationService.TryApplyLegacyImport(source, folder.Path, target);
+
+            Assert.Equal(target, imported.FilePath);
+            Assert.Equal("de-DE", AppSettings.Load(target).Language);
+            Assert.Single(Directory.GetFiles(folder.Path, "LegacySettingsImport_*.mbbs.bak"));
+
+            string unknown = folder.File("other.json");
+            File.WriteAllText(unknown, "{ \"Version\": 5, \"Favorites\": [] }");
+            Assert.True(SettingsMigrationService.AnalyzeImportFile(unknown).IsLegacyFormat);
+            Assert.Null(SettingsMigrationService.TryApplyLegacyImport(unknown, folder.Path, target));
+            Assert.Single(Directory.GetFiles(folder.Path, "*.bak"));
+        }
     }
 }

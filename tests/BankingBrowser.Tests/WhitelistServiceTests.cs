@@ -92,5 +92,14 @@ namespace BankingBrowser.Tests
             var saved = AppSettings.Load(settings.FilePath);
             Assert.Equal(3, saved.UserWhitelistEntries.Count(e => e.IsEnabled));
         }
+        [Theory]
+        [InlineData("https://online.bank.com/login", "bank.com", true)]
+        [InlineData("bank.com/start", "BANK.com", true)]
+        [InlineData("https://xbank.com/", "bank.com", false)]
+        [InlineData("not a url", "bank.com", false)]
+        public void A_url_belongs_to_a_host_and_its_subdomains(string url, string host, bool expected)
+        {
+            Assert.Equal(expected, WhitelistService.IsUrlOnHostname(url, host));
+        }
     }
 }
