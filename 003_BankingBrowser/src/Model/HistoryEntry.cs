@@ -13,7 +13,7 @@ namespace BankingBrowser.Model
         public string Url { get; set; }
         public string Title { get; set; }
         public string FaviconUrl { get; set; }
-        public DateTime Timestamp { get; set; } = DateTime.UtcNow;
+        public DateTime Timestamp { get; set; } = DateTime.Now;
 
         /// <summary>Shown state only: whether a favourite points at this page.</summary>
         [JsonIgnore]
