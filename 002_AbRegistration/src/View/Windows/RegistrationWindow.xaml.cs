@@ -16,14 +16,12 @@ namespace AbRegistration.View.Windows
     public partial class RegistrationWindow : Window
     {
         private readonly StateConverter _stateConverter = new StateConverter();
-        private bool _closedByHelper;
 
         public RegistrationWindow()
         {
             InitializeComponent();
             DataContext = RegistrationViewModel.Instance;
             RegistrationViewModel.Instance.PropertyChanged += OnModelPropertyChanged;
-            Closing += (_, _) => _closedByHelper = RegistrationViewModel.Instance.Success;
             Closed += OnClosed;
             ShowState();
         }
@@ -44,14 +42,14 @@ namespace AbRegistration.View.Windows
             BusyIndicator.Visibility = RegistrationViewModel.Instance.IsChecking > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        /// <summary>Closing the window ends the registration as the Close button does.</summary>
+        /// <summary>
+        /// Closing the window ends the registration as the Close button does; after the helper
+        /// closed it, ending it once more changes nothing.
+        /// </summary>
         private void OnClosed(object sender, EventArgs e)
         {
             RegistrationViewModel.Instance.PropertyChanged -= OnModelPropertyChanged;
-            if (!_closedByHelper)
-            {
-                Dispatcher.BeginInvoke(new Action(RegistrationHelper.CloseRegistraiton));
-            }
+            Dispatcher.BeginInvoke(new Action(RegistrationHelper.CloseRegistraiton));
         }
 
         private async void OnRegisterOnlineClick(object sender, RoutedEventArgs e)
