@@ -16,13 +16,15 @@ namespace AbRegistration.View.Windows
     public partial class RegistrationWindow : Window
     {
         private readonly StateConverter _stateConverter = new StateConverter();
+        private bool _ending;
 
         public RegistrationWindow()
         {
             InitializeComponent();
             DataContext = RegistrationViewModel.Instance;
             RegistrationViewModel.Instance.PropertyChanged += OnModelPropertyChanged;
-            Closed += OnClosed;
+            Closing += OnClosing;
+            Closed += (_, _) => RegistrationViewModel.Instance.PropertyChanged -= OnModelPropertyChanged;
             ShowState();
         }
 
@@ -43,12 +45,19 @@ namespace AbRegistration.View.Windows
         }
 
         /// <summary>
-        /// Closing the window ends the registration as the Close button does; after the helper
-        /// closed it, ending it once more changes nothing.
+        /// Any close goes through the registration's own end, as the Close button does: the first
+        /// close is held back and RegistrationHelper.CloseRegistraiton, which closes this window
+        /// again, runs instead.
         /// </summary>
-        private void OnClosed(object sender, EventArgs e)
+        private void OnClosing(object sender, CancelEventArgs e)
         {
-            RegistrationViewModel.Instance.PropertyChanged -= OnModelPropertyChanged;
+            if (_ending)
+            {
+                return;
+            }
+
+            _ending = true;
+            e.Cancel = true;
             Dispatcher.BeginInvoke(new Action(RegistrationHelper.CloseRegistraiton));
         }
 
