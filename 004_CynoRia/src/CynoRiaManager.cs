@@ -15,9 +15,7 @@ namespace CynoRia;
 /// </summary>
 public sealed class CynoRiaManager : ICynoRiaManager, ICynoRiaManagerInternal
 {
-    private readonly ICynoRiaConfiguration _config;
     private readonly IInternetHelper _internetHelper;
-    private readonly ILocalLoginService _localLoginService;
     private readonly IAuthTokenService _tokenService;
     private readonly LicenseService _licenseService;
     private ICynoRiaEventHandler? _eventHandler;
@@ -26,10 +24,9 @@ public sealed class CynoRiaManager : ICynoRiaManager, ICynoRiaManagerInternal
     public CynoRiaManager(ICynoRiaConfiguration config, string loginDataFolder, ICytaLin? log = null,
         IInternetHelper? internetHelper = null)
     {
-        _config = config;
         _internetHelper = internetHelper ?? new InternetHelper();
-        _localLoginService = new LocalLoginService(log!, new LocalLoginEndpoint(log!, loginDataFolder));
-        _tokenService = new AuthTokenService(config, _localLoginService, log);
+        var localLoginService = new LocalLoginService(log!, new LocalLoginEndpoint(log!, loginDataFolder));
+        _tokenService = new AuthTokenService(config, localLoginService, log);
         _licenseService = new LicenseService(this, config.LicenseHttpClient, _tokenService, _internetHelper, config, log!);
     }
 
@@ -45,6 +42,8 @@ public sealed class CynoRiaManager : ICynoRiaManager, ICynoRiaManagerInternal
 
     public async Task<LoginResult> LoginAsync(string userName, string password)
     {
+        // A new sign-in never keeps the licence of the account before it.
+        _licenseService.ClearLicense();
         LoginResult result = await InternalLoginAsync(userName, password);
         _eventHandler?.OnLoginResultChanged(result);
         return result;
@@ -60,10 +59,17 @@ public sealed class CynoRiaManager : ICynoRiaManager, ICynoRiaManagerInternal
     public async Task<bool> VerifyAccessAsync()
     {
         var license = await _licenseService.VerifyUserConnectivityAndAccessAsync();
+        if (!IsValid(license) && ConnectionState != ConnectionState.NoSubscription)
+        {
+            SetConnectionState(ConnectionState.Disconnected);
+        }
+
         return IsValid(license);
     }
 
-    public void SetConnectionState(ConnectionState connectionState)
+    void ICynoRiaManagerInternal.SetConnectionState(ConnectionState connectionState) => SetConnectionState(connectionState);
+
+    private void SetConnectionState(ConnectionState connectionState)
     {
         if (ConnectionState == connectionState)
         {
@@ -103,8 +109,6 @@ public sealed class CynoRiaManager : ICynoRiaManager, ICynoRiaManagerInternal
         var license = await _licenseService.VerifyUserAccessAsync();
         if (IsValid(license))
         {
-            // The subscription is kept beside the refresh token for the next start.
-            _localLoginService.StoreLoginInformation(new LocalLoginInformation(_config.AppId, SubscriptionData!, null!));
             return LoginResult.Success;
         }
 

@@ -9,15 +9,7 @@ namespace AlbeLix.Helpers
 {
     public static class DateTimeProvider
     {
-        private static Func<DateTime> _utcNow = () => DateTime.UtcNow;
-
-        public static DateTime UtcNow => _utcNow();
-
-        /// <summary>Replaces the clock, e.g. in a test; null restores the system clock.</summary>
-        public static void SetUtcNow(Func<DateTime> utcNow)
-        {
-            _utcNow = utcNow ?? (() => DateTime.UtcNow);
-        }
+        public static DateTime UtcNow => DateTime.UtcNow;
     }
 
     public static class Guard

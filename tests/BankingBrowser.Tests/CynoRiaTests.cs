@@ -23,6 +23,7 @@ namespace BankingBrowser.Tests
         public HttpStatusCode TokenStatus { get; set; } = HttpStatusCode.OK;
         public HttpStatusCode LicenseStatus { get; set; } = HttpStatusCode.OK;
         public DateTime LicenseExpires { get; set; } = DateTime.UtcNow.AddDays(30);
+        public int AccessSeconds { get; set; } = 300;
         public List<string> Requests { get; } = new List<string>();
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -32,7 +33,7 @@ namespace BankingBrowser.Tests
             if (request.Method == HttpMethod.Post)
             {
                 return TokenStatus == HttpStatusCode.OK
-                    ? Json("{\"access_token\":\"access\",\"refresh_token\":\"refresh-" + Requests.Count + "\",\"expires_in\":300,\"token_type\":\"Bearer\"}")
+                    ? Json("{\"access_token\":\"access\",\"refresh_token\":\"refresh-" + Requests.Count + "\",\"expires_in\":" + AccessSeconds + ",\"token_type\":\"Bearer\"}")
                     : new HttpResponseMessage(TokenStatus) { Content = new StringContent("{\"error\":\"invalid_grant\"}") };
             }
 
@@ -108,7 +109,6 @@ namespace BankingBrowser.Tests
             Assert.Contains("username=jane%40example.com", _server.Requests[0]);
             Assert.StartsWith("GET http://127.0.0.1/licenses/42", _server.Requests[1]);
             Assert.Equal("refresh-1", Stored().RefreshToken);
-            Assert.Equal(42, Stored().SubscriptionData.ProductId);
             Assert.True(await manager.VerifyAccessAsync());
         }
 
@@ -123,6 +123,33 @@ namespace BankingBrowser.Tests
             Assert.Equal(ConnectionState.NoSubscription, manager.ConnectionState);
             Assert.Contains("expired", _events.Calls);
             Assert.Null(Stored());
+        }
+
+        [Fact]
+        public async Task A_second_sign_in_does_not_keep_the_first_accounts_licence()
+        {
+            var manager = Create();
+            Assert.Equal(LoginResult.Success, await manager.LoginAsync("anna@example.com", "secret!"));
+
+            _server.LicenseStatus = HttpStatusCode.Forbidden;
+            Assert.Equal(LoginResult.NoSubscription, await manager.LoginAsync("ben@example.com", "secret!"));
+
+            Assert.Equal(ConnectionState.NoSubscription, manager.ConnectionState);
+            Assert.False(await manager.VerifyAccessAsync());
+        }
+
+        [Fact]
+        public async Task A_refused_renewal_disconnects()
+        {
+            _server.AccessSeconds = 0;
+            var manager = Create();
+            Assert.Equal(LoginResult.Success, await manager.LoginAsync("jane@example.com", "secret!"));
+
+            _server.TokenStatus = HttpStatusCode.BadRequest;
+            Assert.False(await manager.VerifyAccessAsync());
+
+            Assert.Equal(ConnectionState.Disconnected, manager.ConnectionState);
+            Assert.Equal("Disconnected", _events.Calls[^1]);
         }
 
         [Fact]
