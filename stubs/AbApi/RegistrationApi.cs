@@ -90,7 +90,7 @@ namespace AbApi.Model.Api
         {
             lock (Lock)
             {
-                return Current.User ?? new User();
+                return Current.User ??= new User();
             }
         }
 

@@ -1,6 +1,8 @@
 // Stand-in for the Artefact.Animation package (not served by the registry here): a one-shot
-// timeout that calls its completion handler once the time has passed.
+// timeout that calls its completion handler once the time has passed, on the thread (synchronization
+// context) it was started on where there is one, as an animation timer completes on the UI thread.
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Artefact.Animation
@@ -27,7 +29,18 @@ namespace Artefact.Animation
 
         public void Start()
         {
-            Task.Delay(_milliseconds).ContinueWith(_ => _onComplete?.Invoke(this));
+            SynchronizationContext context = SynchronizationContext.Current;
+            Task.Delay(_milliseconds).ContinueWith(_ =>
+            {
+                if (context == null)
+                {
+                    _onComplete?.Invoke(this);
+                }
+                else
+                {
+                    context.Post(state => _onComplete?.Invoke(this), null);
+                }
+            });
         }
     }
 }

@@ -1,8 +1,10 @@
 using System;
+using System.Threading.Tasks;
 using AbApi.Model.Api;
 using AbCommons.Models;
 using AbCommons.Models.Enums;
 using AbRegistration.Model.Api;
+using AbRegistration.ViewModel.Commands;
 using Xunit;
 using LiteRegistrationApi = AbRegistration.Model.Api.LiteRegistrationApi;
 
@@ -73,6 +75,28 @@ namespace BankingBrowser.Tests
         public void Blank_and_wrong_unlock_codes_are_refused(string name, string key)
         {
             Assert.False(LiteRegistrationApi.ValidateProgramByKey(name, key));
+        }
+    }
+
+    public class ResetPasswordCommandTests
+    {
+        [Fact]
+        public async Task The_link_can_be_sent_again_once_the_time_has_passed()
+        {
+            var command = new ResetPasswordCommand();
+            var enabledAgain = new TaskCompletionSource<bool>();
+            command.CanExecuteChanged += (_, _) =>
+            {
+                if (command.CanExecute(null))
+                {
+                    enabledAgain.TrySetResult(true);
+                }
+            };
+
+            command.Execute("jane@example.com");
+
+            Assert.False(command.CanExecute(null));
+            Assert.Same(enabledAgain.Task, await Task.WhenAny(enabledAgain.Task, Task.Delay(10000)));
         }
     }
 }

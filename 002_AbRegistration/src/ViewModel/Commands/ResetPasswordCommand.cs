@@ -21,6 +21,7 @@ namespace AbRegistration.ViewModel.Commands
       new Timeout(5000, true).OnComplete(timeout =>
       {
         _canExecuteAgain = true;
+        CanExecuteChanged?.Invoke(this, EventArgs.Empty);
       });
       CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
