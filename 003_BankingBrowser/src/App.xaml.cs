@@ -94,10 +94,12 @@ namespace BankingBrowser
             FavoritesViewModel = new FavoritesViewModel(Settings, _messageHub, _log, telemetryService);
             HistoryViewModel = new HistoryViewModel(_messageHub, Settings, _log);
             DownloadViewModel = new DownloadViewModel(_messageHub, Settings, _log);
-            WhitelistViewModel = new WhitelistViewModel(whitelistService, _messageHub, _log, telemetryService, Settings);
             var guidedTour = new GuidedTourViewModel(_messageHub, Settings, _log, _language);
             MainWindowViewModel = new MainWindowViewModel(_log, _messageHub, whitelistService, telemetryService,
                 new NewTabPageService(), new DownloadLocationService(), Settings, guidedTour, _language, appInformation);
+            // After the main window's model: the hub calls subscribers in order, and the trusted sites
+            // panel reloads on AddUrlToWhitelist only once the entry has been added.
+            WhitelistViewModel = new WhitelistViewModel(whitelistService, _messageHub, _log, telemetryService, Settings);
 
             // Restricted builds send the user to the buy screen (a stand-in that answers unpaid).
             _messageHub.Subscribe<ShowBuyScreen>(_ => Dispatcher.Invoke(() => Billing.BuyScreen.Show(MainWindow)));

@@ -48,19 +48,6 @@ namespace AbCommons.Commands
 
         public void Execute(object parameter) => _execute(Cast(parameter));
 
-        private static T Cast(object parameter)
-        {
-            if (parameter is T typed)
-            {
-                return typed;
-            }
-
-            if (parameter is string text && typeof(T).IsEnum)
-            {
-                return (T)Enum.Parse(typeof(T), text, true);
-            }
-
-            return default;
-        }
+        private static T Cast(object parameter) => parameter is T typed ? typed : default;
     }
 }

@@ -21,7 +21,6 @@ namespace MinoDor.ViewModel.ViewModels.Settings
     public abstract class SettingsViewModelBase : BaseViewModel
     {
         protected readonly Language _language;
-        protected readonly IAbLog _logger;
         private readonly BaseSettings _baseSettings;
 
         protected SettingsViewModelBase(AppInformation appInformation, BaseSettings settings, IAbLog logger,
@@ -29,17 +28,13 @@ namespace MinoDor.ViewModel.ViewModels.Settings
         {
             AppInformation = appInformation;
             _baseSettings = settings;
-            _logger = logger;
             _language = language;
             UserEmail = userEmail;
-            ExportImportConfiguration = configuration;
         }
 
         public AppInformation AppInformation { get; }
 
         public string UserEmail { get; }
-
-        public SettingsExportImportConfiguration ExportImportConfiguration { get; }
 
         public IReadOnlyList<LanguageMeta> Languages => _language?.Languages;
 

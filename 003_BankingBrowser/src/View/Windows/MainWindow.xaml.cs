@@ -30,6 +30,10 @@ namespace BankingBrowser.View.Windows
         {
             this.InitializeComponent();
             BankingModeOffToastPopup.CustomPopupPlacementCallback = OnBankingModeOffToastPopupPlacement;
+            DownloadToastPopup.CustomPopupPlacementCallback = (popupSize, targetSize, offset) => new[]
+            {
+                new CustomPopupPlacement(new Point(targetSize.Width - popupSize.Width - 16.0, targetSize.Height - popupSize.Height - 16.0), PopupPrimaryAxis.None)
+            };
             this.BankingModeOffToast.DismissAnimationCompleted += OnBankingModeOffToastDismissAnimationCompleted;
             MainWindow.TryShowFirstLaunchWelcome(this);
             this.Loaded += this.OnMainWindowLoaded;
