@@ -41,6 +41,7 @@ namespace BankingBrowser
         private IAbLog _log;
         private IMessageHub _messageHub;
         private Language _language;
+        private ResourceDictionary _languageResources;
 
         /// <summary>The program's own application information; this build is a trial.</summary>
         private static AppInformation CreateAppInformation()
@@ -74,6 +75,9 @@ namespace BankingBrowser
                 new[] { new LanguageMeta("en-US", "English"), new LanguageMeta("de-DE", "Deutsch") },
                 Settings.Language);
             AbstractApplication.Language = _language;
+            // The texts of the selected language; swapped before the view models read theirs again.
+            ApplyLanguage(_language.SelectedLanguage);
+            _language.LanguageChanged += ApplyLanguage;
 
             // The registration runs before any window of the program; without it the program ends.
             if (!await AbRegistrationFacade.ComposeAsync(appInformation, new CultureInfo(_language.SelectedLanguage.LanguageName)))
@@ -107,6 +111,17 @@ namespace BankingBrowser
             MainWindow = new MainWindow { DataContext = MainWindowViewModel };
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             MainWindow.Show();
+        }
+
+        /// <summary>Merges the language's dictionary of texts in place of the previous one.</summary>
+        private void ApplyLanguage(LanguageMeta language)
+        {
+            Resources.MergedDictionaries.Remove(_languageResources);
+            _languageResources = new ResourceDictionary
+            {
+                Source = new Uri($"/BankingBrowser;component/src/Languages/{language.LanguageName}.xaml", UriKind.Relative)
+            };
+            Resources.MergedDictionaries.Add(_languageResources);
         }
     }
 }
