@@ -58,13 +58,13 @@ public sealed class CynoRiaManager : ICynoRiaManager, ICynoRiaManagerInternal
 
     public async Task<bool> VerifyAccessAsync()
     {
-        var license = await _licenseService.VerifyUserConnectivityAndAccessAsync();
-        if (!IsValid(license) && ConnectionState != ConnectionState.NoSubscription)
+        bool isValid = IsValid(await _licenseService.VerifyUserConnectivityAndAccessAsync());
+        if (!isValid && ConnectionState != ConnectionState.NoSubscription)
         {
             SetConnectionState(ConnectionState.Disconnected);
         }
 
-        return IsValid(license);
+        return isValid;
     }
 
     void ICynoRiaManagerInternal.SetConnectionState(ConnectionState connectionState) => SetConnectionState(connectionState);

@@ -29,18 +29,10 @@ namespace Artefact.Animation
 
         public void Start()
         {
-            SynchronizationContext context = SynchronizationContext.Current;
-            Task.Delay(_milliseconds).ContinueWith(_ =>
-            {
-                if (context == null)
-                {
-                    _onComplete?.Invoke(this);
-                }
-                else
-                {
-                    context.Post(state => _onComplete?.Invoke(this), null);
-                }
-            });
+            TaskScheduler scheduler = SynchronizationContext.Current == null
+                ? TaskScheduler.Default
+                : TaskScheduler.FromCurrentSynchronizationContext();
+            Task.Delay(_milliseconds).ContinueWith(_ => _onComplete?.Invoke(this), scheduler);
         }
     }
 }
