@@ -448,9 +448,9 @@ namespace BrowserSubProcess {
         }
 
         public ChromiumWebBrowser createTabAndSendItToWPF(string url, WebBrowserWrapper.BrowserType type, bool selected, ChromiumWebBrowser browserToUse = null) {
-            string id = Helper.GetBase64(Helper.Sha512(DateTime.Now.Ticks.ToString()));
-            ChromiumWebBrowser wb = InterCommunication.getInstance().addTab(url, WebBrowserWrapper.BrowserType.web, id, true, browserToUse);
-            InterCommunication.getInstance().sendAddTab(id, url, true, type);
+            string id = Helper.GetBase64(Helper.Sha512(Guid.NewGuid().ToString()));
+            ChromiumWebBrowser wb = InterCommunication.getInstance().addTab(url, type, id, selected, browserToUse);
+            InterCommunication.getInstance().sendAddTab(id, url, selected, type);
 
             return wb;
         }
