@@ -65,6 +65,10 @@ namespace BankingBrowser.Tests
             Assert.False(LiteRegistrationApi.WasActivationLinkSendForProgram(_app.AppId));
             Assert.False(RegistrationApi.GetProgramById(_app.AppId).LiteRegistration.Activated);
             Assert.False(LiteRegistrationApi.ResetActivationLinkDateForProgram("unknown"));
+
+            program.LiteRegistration = null;
+            Assert.True(LiteRegistrationApi.ResetActivationLinkDateForProgram(_app.AppId));
+            Assert.False(LiteRegistrationApi.WasActivationLinkSendForProgram(_app.AppId));
         }
 
         [Theory]

@@ -144,11 +144,20 @@ namespace AbRegistration.ViewModel
 
       RegistrationApi.UpdateOrRegisterUser(RegistrationApi.GetUser());
 
-      if (await AbApi.Model.Api.LiteRegistrationApi.IsUserInNewsletter(RegistrationViewModel.Instance.User.Email,
-        RegistrationViewModel.Instance.AppInformation, RegistrationViewModel.Instance.CultureInfo))
+      try
       {
+        if (await AbApi.Model.Api.LiteRegistrationApi.IsUserInNewsletter(RegistrationViewModel.Instance.User.Email,
+          RegistrationViewModel.Instance.AppInformation, RegistrationViewModel.Instance.CultureInfo))
+        {
+          RegistrationViewModel.Instance.IsChecking--;
+          LiteRegistrationSuccess();
+          return;
+        }
+      }
+      catch (Exception)
+      {
+        RegistrationViewModel.Instance.NoInternet = true;
         RegistrationViewModel.Instance.IsChecking--;
-        LiteRegistrationSuccess();
         return;
       }
 

@@ -80,6 +80,7 @@ namespace AbRegistration.Model.Api
         return false;
       }
 
+      program.LiteRegistration = program.LiteRegistration ?? new LiteRegistration();
       program.LiteRegistration.ActivationLinkSend = DateTime.MinValue;
       program.LiteRegistration.Activated = false;
 
