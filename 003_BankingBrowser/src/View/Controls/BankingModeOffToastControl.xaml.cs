@@ -74,6 +74,11 @@ namespace BankingBrowser.View.Controls
 
         private void ApplyVisibility(bool visible, bool animate)
         {
+            // A repeated hide during a fade-out keeps the running animation.
+            if (!visible && animate && _isAnimatingOut) return;
+
+            // Read before the animation is removed, so it is the Opacity shown now.
+            double shownOpacity = Opacity;
             // Removes any running animation so the local Opacity values set below take effect. A
             // fade-out stopped this way never raises Completed.
             BeginAnimation(UIElement.OpacityProperty, null);
@@ -102,6 +107,7 @@ namespace BankingBrowser.View.Controls
             // directly.
             if (!animate || Visibility != Visibility.Visible)
             {
+                _isAnimatingOut = false;
                 Opacity = 0;
                 Visibility = Visibility.Hidden;
                 // visible is always false here, so the check never filters anything out.
@@ -109,14 +115,11 @@ namespace BankingBrowser.View.Controls
                 return;
             }
 
-            // A repeated hide during a fade-out keeps the running animation, but the
-            // BeginAnimation(null) above has already cleared it.
-            if (_isAnimatingOut) return;
             _isAnimatingOut = true;
 
             // Starts from the current Opacity, so hiding part-way through a fade in continues
             // smoothly.
-            DoubleAnimation fadeOut = new DoubleAnimation(Opacity, 0, FadeOutDuration)
+            DoubleAnimation fadeOut = new DoubleAnimation(shownOpacity, 0, FadeOutDuration)
             {
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn }
             };

@@ -321,8 +321,8 @@ namespace BankingBrowser.View.Controls
             }
 
             // The old and new values here are collections, so both casts yield null; in effect
-            // this only hooks the current ActiveTab.
-            control.UnhookActiveTab(e.OldValue as BrowserViewModel);
+            // this hooks the current ActiveTab again, once.
+            control.UnhookActiveTab(e.OldValue as BrowserViewModel ?? control.ActiveTab);
             control.HookActiveTab(e.NewValue as BrowserViewModel ?? control.ActiveTab);
             control.UpdateTabLayout();
         }
@@ -587,8 +587,9 @@ namespace BankingBrowser.View.Controls
             else
             {
                 // Before the drag zone is measured its declared Width is used; an unset Width is
-                // NaN, which would make rowWidth NaN here.
-                rowWidth -= DragZone?.Width ?? 0;
+                // NaN and counts as 0.
+                var dragZoneWidth = DragZone?.Width ?? 0;
+                rowWidth -= double.IsNaN(dragZoneWidth) ? 0 : dragZoneWidth;
             }
 
             return Math.Max(0, rowWidth);

@@ -20,7 +20,7 @@ namespace BankingBrowser.View.Converters
         /// </summary>
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            string key = ((MainWindowView?)item) switch
+            string key = (item as MainWindowView?) switch
             {
                 MainWindowView.Favorites => "MBB.Tab.Star",
                 MainWindowView.History => "MBB.Tab.History",

@@ -228,7 +228,9 @@ public partial class BrowserView : UserControl
             _viewModel.ReloadRequested += OnReloadRequested;
             _viewModel.StopRequested += OnStopRequested;
 
-            if (!_isWebViewInitialized)
+            // _webView is set before the first await, so a second DataContext or Loaded during
+            // initialization does not start another one.
+            if (_webView is null)
             {
                 if (IsLoaded)
                 {
@@ -259,7 +261,7 @@ public partial class BrowserView : UserControl
         // A one-shot handler that removes itself so later Loaded events do not try to initialize
         // again.
         Loaded -= OnFirstLoaded;
-        if (!_isWebViewInitialized)
+        if (_webView is null)
         {
             InitializeWebViewAsync();
         }
@@ -267,7 +269,7 @@ public partial class BrowserView : UserControl
 
     /// <summary>
     /// Initializes WebView2 control and ensures CoreWebView2 is ready.
-    /// Executed only once (guarded by _isWebViewInitialized).
+    /// Executed only once (its callers start it only while _webView is null).
     /// </summary>
     private async void InitializeWebViewAsync()
     {

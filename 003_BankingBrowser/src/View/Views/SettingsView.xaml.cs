@@ -24,6 +24,7 @@ namespace BankingBrowser.View.Views
         {
             InitializeComponent();
             Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
         }
 
         /// <summary>
@@ -57,11 +58,26 @@ namespace BankingBrowser.View.Views
             {
                 // The event may be raised off the UI thread, so the toast is marshalled to the
                 // dispatcher before touching ToastBorder.
-                Vm.SettingsSaved += (_, _) => { Dispatcher.InvokeAsync(ShowToast); };
+                Vm.SettingsSaved += OnSettingsSaved;
             }
 
             HookSubscriptionSettingsButtonStyles();
         }
+
+        /// <summary>
+        /// Detaches what OnLoaded attached, so a later load does not attach it twice and the view
+        /// model does not keep this view alive.
+        /// </summary>
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            if (BrowseImageButton != null) BrowseImageButton.Click -= BrowseImageButton_Click;
+            if (BrowseDownloadFolderButton != null) BrowseDownloadFolderButton.Click -= BrowseDownloadFolderButton_Click;
+            if (ExportSettingsButton != null) ExportSettingsButton.Click -= ExportSettingsButton_Click;
+            if (ImportSettingsButton != null) ImportSettingsButton.Click -= ImportSettingsButton_Click;
+            if (Vm != null) Vm.SettingsSaved -= OnSettingsSaved;
+        }
+
+        private void OnSettingsSaved(object sender, EventArgs e) => Dispatcher.InvokeAsync(ShowToast);
 
         /// <summary>
         /// Styles must be applied after the panel's visual tree exists: hook Loaded for later loads
@@ -158,8 +174,12 @@ namespace BankingBrowser.View.Views
             _toastHideTimer?.Stop();
 
             var hide = CloneStoryboard("ToastHideStoryboard");
-            // Collapse only after the fade finishes, otherwise the toast would vanish abruptly.
-            hide.Completed += (_, _) => ToastBorder.Visibility = Visibility.Collapsed;
+            // Collapse only after the fade finishes, otherwise the toast would vanish abruptly; a
+            // save during the fade has started a new timer, and its toast stays.
+            hide.Completed += (_, _) =>
+            {
+                if (_toastHideTimer?.IsEnabled != true) ToastBorder.Visibility = Visibility.Collapsed;
+            };
             hide.Begin(this, true);
         }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -27,11 +28,14 @@ namespace BankingBrowser.View.Controls.ExtPanel
             {
                 return _Groups.Children;
             }
-            // The setter clears the panel, then copies every element from the given collection.
+            // The setter clears the panel, then moves every element of the given collection here;
+            // an element has one parent, so it leaves that collection, which may be this one.
             set
             {
+                var items = value.Cast<UIElement>().ToList();
+                value.Clear();
                 _Groups.Children.Clear();
-                foreach (UIElement item in value)
+                foreach (UIElement item in items)
                 {
                     _Groups.Children.Add(item);
                 }

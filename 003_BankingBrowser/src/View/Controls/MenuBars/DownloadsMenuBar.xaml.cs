@@ -186,17 +186,17 @@ namespace BankingBrowser.View.Controls.MenuBars
             }
             else
             {
-                // Other types keep the rows and only refresh each one, with every Refresh
-                // dispatched separately to the UI thread.
+                // Other types keep the rows and only refresh each one, on the UI thread that
+                // owns the list.
                 if (highlight || type==1)
                 {
-                    foreach (Helper.Downloads.SecureDownloadControl sdc in DownloadsList.Items)
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
+                        foreach (Helper.Downloads.SecureDownloadControl sdc in DownloadsList.Items)
                         {
                             sdc.Refresh();
-                        }));
-                    }
+                        }
+                    }));
                 }
             }
         }
