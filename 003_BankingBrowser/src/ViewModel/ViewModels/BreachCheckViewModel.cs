@@ -320,9 +320,9 @@ public sealed class BreachCheckViewModel : BaseViewModel
                         break;
                 }
 
-                // An invalid address counts as no result and shows no checked email, but it still
-                // starts the cooldown below, as rate-limited and unavailable results do.
-                HasResult = result.ResultType != HibpResultType.InvalidEmail;
+                // Only a clean or breached answer is a result with a checked email; an invalid
+                // address, a rate limit or an unavailable service still starts the cooldown below.
+                HasResult = result.ResultType is HibpResultType.Clean or HibpResultType.Breached;
                 if (HasResult)
                     CheckedEmail = emailToCheck;
 

@@ -252,7 +252,7 @@ namespace BankingBrowser.ViewModel.ViewModels
 
             if (uri.Scheme == Uri.UriSchemeHttp)
             {
-                var secure = "https://" + uri.Host + uri.PathAndQuery;
+                var secure = "https://" + uri.Authority + uri.PathAndQuery + uri.Fragment;
                 NavigationRequested?.Invoke(this, secure);
                 return false;
             }

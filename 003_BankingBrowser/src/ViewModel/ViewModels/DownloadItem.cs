@@ -70,6 +70,7 @@ namespace BankingBrowser.ViewModel.ViewModels
             set
             {
                 SetProperty(ref _isCancelled, value);
+                InvokePropertyChanged(nameof(Progress));
                 InvokePropertyChanged(nameof(StatusText));
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -25,7 +26,7 @@ public sealed class DownloadViewModel : BaseViewModel
     /// Maps a download id to its list entry so progress and completion messages can find it;
     /// messages with an unknown id are ignored.
     /// </summary>
-    private readonly Dictionary<string, DownloadItem> _itemsById = new();
+    private readonly ConcurrentDictionary<string, DownloadItem> _itemsById = new();
 
     /// <summary>All download items, newest first.</summary>
     public ObservableCollection<DownloadItem> Downloads { get; } = new();
@@ -201,7 +202,7 @@ public sealed class DownloadViewModel : BaseViewModel
 
         // Both the lookup and the visible list must lose the item, or later messages would update
         // an entry that is no longer shown.
-        _itemsById.Remove(item.Id);
+        _itemsById.TryRemove(item.Id, out _);
         Downloads.Remove(item);
         _log?.Info("CMD: Delete download item: " + item.FileName);
     }

@@ -290,6 +290,8 @@ namespace BankingBrowser.ViewModel.ViewModels
             catch (Exception ex)
             {
                 _log?.Error($"Failed to save favourite: {ex.Message}");
+                // The unsaved bookmark leaves the settings too, so a retry does not add it twice.
+                if (bookmark != null) _settings.Bookmarks.Remove(bookmark);
                 errorMessage = GetResource("BankingBrowser.Favorites.SaveFailed",
                     "Failed to save the favourite. Please try again.");
             }

@@ -617,9 +617,9 @@ namespace BankingBrowser.ViewModel.ViewModels
             {
                 OpenNewBrowserTab();
             }
-            else
+            else if (tab == ActiveTab)
             {
-                // Select adjacent tab
+                // The active tab was closed: select its neighbour; closing another tab keeps it
                 int newIndex = Math.Min(index, Tabs.Count - 1);
                 ActiveTab = Tabs[newIndex];
             }

@@ -291,6 +291,7 @@ namespace BankingBrowser.ViewModel.ViewModels
         {
             // Cleared up front so a failed import never leaves a backup path from an earlier run.
             LastLegacyImportBackupPath = null;
+            var previousBankingModeReset = Settings.BankingModeResetsOnStartup;
 
             try
             {
@@ -346,6 +347,8 @@ namespace BankingBrowser.ViewModel.ViewModels
 
                 // Paths from another machine are dropped before saving, as on export.
                 Settings.ClearMachineSpecificPaths();
+                if (Settings.BankingModeResetsOnStartup != previousBankingModeReset)
+                    _messageHub.Publish(new BankingModeResetSettingChanged(Settings.BankingModeResetsOnStartup));
                 SaveAndNotify();
                 // Also raises BackgroundImagePath, which the browser reset does not touch.
                 NotifyImportedSettingsChanged();

@@ -205,8 +205,9 @@ namespace BankingBrowser.ViewModel.ViewModels
             private set
             {
                 // Unhook from the old entry before replacing it. Otherwise every entry ever
-                // selected would keep raising notices for this view model.
-                if (_selectedEntry is not null)
+                // selected would keep raising notices for this view model. The same entry stays
+                // hooked, as SetProperty below keeps it.
+                if (_selectedEntry is not null && _selectedEntry != value)
                     _selectedEntry.PropertyChanged -= OnSelectedEntryPropertyChanged;
 
                 if (SetProperty(ref _selectedEntry, value))
@@ -365,17 +366,29 @@ namespace BankingBrowser.ViewModel.ViewModels
             // Service reads and favourite checks run off the UI thread. ConfigureAwait(true)
             // brings the rest of the method back to the dispatcher, which ObservableCollection
             // changes require.
-            var entries = await Task.Run(() =>
+            List<WhitelistEntry> entries;
+            try
             {
-                var list = _whitelistService.GetAllEntries().ToList();
-                foreach (var entry in list)
+                entries = await Task.Run(() =>
                 {
-                    entry.IsInFavorites = IsInFavorites(entry);
-                    if (string.IsNullOrEmpty(entry.FaviconUrl) && !string.IsNullOrEmpty(entry.Hostname))
-                        entry.FaviconUrl = "https://" + entry.Hostname + "/favicon.ico";
-                }
-                return list;
-            }).ConfigureAwait(true);
+                    var list = _whitelistService.GetAllEntries().ToList();
+                    foreach (var entry in list)
+                    {
+                        entry.IsInFavorites = IsInFavorites(entry);
+                        if (string.IsNullOrEmpty(entry.FaviconUrl) && !string.IsNullOrEmpty(entry.Hostname))
+                            entry.FaviconUrl = "https://" + entry.Hostname + "/favicon.ico";
+                    }
+                    return list;
+                }).ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                // A failed read clears the busy overlay and shows the error, as a failed add does.
+                _log?.Error("Failed to load whitelist entries: " + ex.Message);
+                ValidationError = "Failed to load the trusted sites.";
+                IsLoading = false;
+                return;
+            }
 
             _allEntries.Clear();
             foreach (var entry in entries)
@@ -598,6 +611,8 @@ namespace BankingBrowser.ViewModel.ViewModels
             _selectedUserEntry = newEntry;
             SelectedEntry = newEntry;
             InvokePropertyChanged(nameof(SelectedUserEntry));
+            _selectedBuiltInEntry = null;
+            InvokePropertyChanged(nameof(SelectedBuiltInEntry));
 
             NewEntryUrl = "";
             NewEntryDisplayName = "";
