@@ -234,6 +234,7 @@ namespace BankingBrowser.Tests
         public void Login_information_is_stored_replaced_and_deleted_per_program()
         {
             Assert.False(_service.HasLoginInformation(1));
+            Assert.True(_service.DeleteLoginInformation(1));
             Assert.True(_service.StoreLoginInformation(new LocalLoginInformation(1, new SubscriptionData { ProductId = 5 }, "first")));
             Assert.True(_service.StoreLoginInformation(new LocalLoginInformation(2, null, "other")));
 

@@ -182,6 +182,7 @@ public sealed class ConnectButton : Button
     private static void OnGlyphFillChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         var button = (ConnectButton)d;
+        button.UpdateGlyphColorBasedOnState();
         VisualStateManager.GoToState(button, button.ConnectionState.ToString(), false);
     }
 
@@ -241,6 +242,7 @@ public sealed class ConnectButton : Button
                 this._isConnectedGlyphPart.Fill = this.ConnectedGlyphFill;
                 break;
             case ConnectionState.Disconnected:
+            case ConnectionState.Offline:
                 this._isConnectedGlyphPart.Fill = this.DisconnectedGlyphFill;
                 break;
             case ConnectionState.NoSubscription:
@@ -257,6 +259,7 @@ public sealed class ConnectButton : Button
                 this.Text = this.ConnectedText;
                 break;
             case ConnectionState.Disconnected:
+            case ConnectionState.Offline:
                 this.Text = this.DisconnectedText;
                 break;
             case ConnectionState.NoSubscription:

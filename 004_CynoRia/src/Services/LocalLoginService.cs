@@ -20,7 +20,8 @@ public sealed class LocalLoginService : ILocalLoginService
         _log?.Info($"Attempting to delete local login information for AppId: {appId}");
         var data = _loginEndpoint.Read();
         data?.LocalLoginList?.RemoveAll(a => a.AppId == appId);
-        return _loginEndpoint.Write(data);
+        // Without stored logins there is nothing to delete and nothing to write.
+        return data?.LocalLoginList is null || _loginEndpoint.Write(data);
     }
 
     public LocalLoginInformation? GetLoginInformation(int appId)
