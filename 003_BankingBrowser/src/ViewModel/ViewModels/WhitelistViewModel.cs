@@ -383,11 +383,11 @@ namespace BankingBrowser.ViewModel.ViewModels
             }
             catch (Exception ex)
             {
-                // A failed read clears the busy overlay and shows the error, as a failed add does.
+                // A failed read shows an empty list and the error rather than staying in the
+                // loading state.
                 _log?.Error("Failed to load whitelist entries: " + ex.Message);
                 ValidationError = "Failed to load the trusted sites.";
-                IsLoading = false;
-                return;
+                entries = new List<WhitelistEntry>();
             }
 
             _allEntries.Clear();
