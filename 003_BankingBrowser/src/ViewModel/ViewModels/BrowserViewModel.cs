@@ -23,6 +23,7 @@ namespace BankingBrowser.ViewModel.ViewModels
         private readonly INewTabPageService _newTabPageService;
         private readonly IDownloadLocationService _downloadLocationService;
         private readonly MainWindowView? _panelViewType;
+        private readonly Guid _bankingModeSubscription;
 
         public MainWindowView? PanelViewType => _panelViewType;
         public bool IsPanel => _panelViewType != null;
@@ -159,7 +160,7 @@ namespace BankingBrowser.ViewModel.ViewModels
             StopCommand = new RelayCommand(_ => StopRequested?.Invoke(this, EventArgs.Empty));
             CloseTabCommand = new RelayCommand(_ => RequestClose());
 
-            _messageHub.Subscribe<BankingModeChanged>(msg =>
+            _bankingModeSubscription = _messageHub.Subscribe<BankingModeChanged>(msg =>
             {
                 BankingModeStatus = msg.Status;
             });
@@ -366,6 +367,8 @@ namespace BankingBrowser.ViewModel.ViewModels
 
         public void PublishPageNavigated(string url, string title) => _messageHub?.Publish(new PageNavigated(url, title));
         public void RequestClose() => _messageHub?.Publish(new CloseCurrentTab());
+        /// <summary>Called when the tab is closed, so the hub no longer keeps it alive.</summary>
+        internal void UnsubscribeFromMessages() => _messageHub?.Unsubscribe(_bankingModeSubscription);
         /// <summary>Publishes <see cref="AddUrlToWhitelist"/> unless the whitelist limit is reached.</summary>
         /// <returns><see langword="false"/> if the buy screen was shown instead; <see langword="true"/> when the request was published.</returns>
         public bool TryRequestAddToWhitelistAndNavigate(string url)

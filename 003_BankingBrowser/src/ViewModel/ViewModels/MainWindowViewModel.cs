@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Windows.Input;
 using AbCommons.Commands;
@@ -243,8 +244,18 @@ namespace BankingBrowser.ViewModel.ViewModels
             SubscribeToMessages();
 
             // This is hooked before the startup tab is opened, so CanAddTab and the command states
-            // reflect that first tab too.
-            Tabs.CollectionChanged += (_, __) => RefreshTabCapacityCommands();
+            // reflect that first tab too. A closed tab also leaves the hub.
+            Tabs.CollectionChanged += (_, e) =>
+            {
+                RefreshTabCapacityCommands();
+                if (e.Action == NotifyCollectionChangedAction.Remove)
+                {
+                    foreach (BrowserViewModel closed in e.OldItems!)
+                    {
+                        closed.UnsubscribeFromMessages();
+                    }
+                }
+            };
 
             // Default startup: open StartupUrl or new tab page
             string startupUrl = !string.IsNullOrEmpty(_settings.StartupUrl)
