@@ -17,9 +17,9 @@ namespace BrowserSubProcess {
     class InterCommunication {
         public static readonly string ChannelWPF = "1c1010ff62db8a3fda4c75beef11f654f85a38267f650ef3449c1516d1a6659d";
         public static readonly string ChannelFORMS = "531d86cb3eec24c5a03b604e289069d48ce9ba93f63f19f805480bc1a5d63d9a";
-        static InterCommunication _I = new InterCommunication();
+        static InterCommunication instance = new InterCommunication();
         public static InterCommunication getInstance() {
-            return _I;
+            return instance;
         }
         private IXDBroadcaster broadcaster;
         XDMessagingClient client;
@@ -434,23 +434,23 @@ namespace BrowserSubProcess {
 
         private void BrowserDownloadHandler_DownloadDeleted(object sender, object e) {
             SecureDownload sd = (SecureDownload)e;
-            InterCommunication.getInstance().sendDownloadStates(sd, PWResources.CommunicationHandling.EventHandlingObject.EventType.SendDownload_DownloadDeleted);
+            sendDownloadStates(sd, EventHandlingObject.EventType.SendDownload_DownloadDeleted);
         }
 
         private void BrowserDownloadHandler_DownloadAdded(object sender, object e) {
             SecureDownload sd = (SecureDownload)e;
-            InterCommunication.getInstance().sendDownloadStates(sd, PWResources.CommunicationHandling.EventHandlingObject.EventType.SendDownload_DownloadAdded);
+            sendDownloadStates(sd, EventHandlingObject.EventType.SendDownload_DownloadAdded);
         }
 
         private void BrowserDownloadHandler_Alarm(object sender, object e) {
             SecureDownload sd = (SecureDownload)e;
-            InterCommunication.getInstance().sendDownloadStates(sd, PWResources.CommunicationHandling.EventHandlingObject.EventType.SendDownload_Alarm);
+            sendDownloadStates(sd, EventHandlingObject.EventType.SendDownload_Alarm);
         }
 
         public ChromiumWebBrowser createTabAndSendItToWPF(string url, WebBrowserWrapper.BrowserType type, bool selected, ChromiumWebBrowser browserToUse = null) {
             string id = Helper.GetBase64(Helper.Sha512(Guid.NewGuid().ToString()));
-            ChromiumWebBrowser wb = InterCommunication.getInstance().addTab(url, type, id, selected, browserToUse);
-            InterCommunication.getInstance().sendAddTab(id, url, selected, type);
+            ChromiumWebBrowser wb = addTab(url, type, id, selected, browserToUse);
+            sendAddTab(id, url, selected, type);
 
             return wb;
         }
@@ -667,7 +667,7 @@ namespace BrowserSubProcess {
             if (initialized && running) {
                 EventHandlingObject eho = new EventHandlingObject(EventHandlingObject.EventType.SendSetFullScreen);
                 eho.keyValues.Add("fullscreen", fullscreen);
-                getInstance().SendMessage(ChannelWPF, eho);
+                SendMessage(ChannelWPF, eho);
             }
         }
 
@@ -678,7 +678,7 @@ namespace BrowserSubProcess {
                 eho.keyValues.Add("url", getEncodedString(linkUrl));
                 eho.keyValues.Add("type", type.ToString());
                 eho.keyValues.Add("select", select);
-                getInstance().SendMessage(ChannelWPF, eho);
+                SendMessage(ChannelWPF, eho);
             }
         }
 
@@ -687,18 +687,18 @@ namespace BrowserSubProcess {
                 EventHandlingObject eho = new EventHandlingObject(EventHandlingObject.EventType.SetCoordinates);
                 eho.keyValues.Add("w", width);
                 eho.keyValues.Add("h", height);
-                getInstance().SendMessage(ChannelWPF, eho);
+                SendMessage(ChannelWPF, eho);
             }
         }
 
         public void sendBringToFront() {
             EventHandlingObject eho = new EventHandlingObject(EventHandlingObject.EventType.BringToFront);
-            getInstance().SendMessage(ChannelWPF, eho);
+            SendMessage(ChannelWPF, eho);
         }
 
         public void sendBringToBack() {
             EventHandlingObject eho = new EventHandlingObject(EventHandlingObject.EventType.BringToBack);
-            getInstance().SendMessage(ChannelWPF, eho);
+            SendMessage(ChannelWPF, eho);
         }
 
     }
