@@ -46,7 +46,7 @@ namespace AbRegistration.View.Windows
 
     /// <summary>
     /// Any close goes through the registration's own end, as the Close button does: the first
-    /// close is held back and RegistrationHelper.CloseRegistraiton, which closes this window
+    /// close is held back and RegistrationHelper.CloseRegistration, which closes this window
     /// again, runs instead.
     /// </summary>
     private void OnClosing(object sender, CancelEventArgs e)
@@ -58,7 +58,7 @@ namespace AbRegistration.View.Windows
 
       _ending = true;
       e.Cancel = true;
-      Dispatcher.BeginInvoke(new Action(RegistrationHelper.CloseRegistraiton));
+      Dispatcher.BeginInvoke(new Action(RegistrationHelper.CloseRegistration));
     }
 
     private async void OnRegisterOnlineClick(object sender, RoutedEventArgs e)

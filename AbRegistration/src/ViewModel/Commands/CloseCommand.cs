@@ -12,7 +12,7 @@ namespace AbRegistration.ViewModel.Commands
 
     public void Execute(object parameter)
     {
-      RegistrationHelper.CloseRegistraiton();
+      RegistrationHelper.CloseRegistration();
     }
 
     public event EventHandler CanExecuteChanged;

@@ -8,15 +8,15 @@ namespace AbRegistration.ViewModel.Converter
   {
     private const string SuccessView = "SuccessView";
     private const string NoInternetView = "NoInternetView";
-    private const string OnlineLitRegView = "OnlineLitRegView";
-    private const string OfflineLitRegView = "OfflineLitRegView";
+    private const string OnlineLiteRegView = "OnlineLiteRegView";
+    private const string OfflineLiteRegView = "OfflineLiteRegView";
     private const string WaitingForActivation = "WaitingForActivation";
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
       if (AbCommons.Helper.DebugHelper.IsDesignTime())
       {
-        return OnlineLitRegView;
+        return OnlineLiteRegView;
       }
       var model = (RegistrationViewModel)value;
       if (model == null)
@@ -31,7 +31,7 @@ namespace AbRegistration.ViewModel.Converter
 
       if (!model.UseOnlineLiteReg)
       {
-        return OfflineLitRegView;
+        return OfflineLiteRegView;
       }
 
       if (model.NoInternet)
@@ -39,12 +39,12 @@ namespace AbRegistration.ViewModel.Converter
         return NoInternetView;
       }
 
-      if (model.IsWatingForActivation)
+      if (model.IsWaitingForActivation)
       {
         return WaitingForActivation;
       }
 
-      return OnlineLitRegView;
+      return OnlineLiteRegView;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -76,7 +76,7 @@ namespace AbRegistration.ViewModel
       {
         if (await CheckUserInNewsletter()) return true;
 
-        if (RegistrationViewModel.Instance.IsWatingForActivation)
+        if (RegistrationViewModel.Instance.IsWaitingForActivation)
         {
           DebugHelper.FireAndForget(CheckForActivation(2500));
           return false;
@@ -95,7 +95,7 @@ namespace AbRegistration.ViewModel
         return true;
       }
 
-      RegistrationViewModel.Instance.IsWatingForActivation = LiteRegistrationApi.WasActivationLinkSendForProgram(RegistrationViewModel.Instance.AppInformation.AppId);
+      RegistrationViewModel.Instance.IsWaitingForActivation = LiteRegistrationApi.WasActivationLinkSendForProgram(RegistrationViewModel.Instance.AppInformation.AppId);
       return false;
     }
 
@@ -173,7 +173,7 @@ namespace AbRegistration.ViewModel
       RegistrationViewModel.Instance.Success = false;
       RegistrationViewModel.Instance.UseOnlineLiteReg = true;
       RegistrationViewModel.Instance.NoInternet = false;
-      RegistrationViewModel.Instance.IsWatingForActivation = false;
+      RegistrationViewModel.Instance.IsWaitingForActivation = false;
       RegistrationViewModel.Instance.TermsAndPrivacyPolicyChecked = false;
 
       LiteRegistrationApi.ResetActivationLinkDateForProgram(RegistrationViewModel.Instance.AppInformation.AppId);
@@ -186,7 +186,7 @@ namespace AbRegistration.ViewModel
       RegistrationViewModel.Instance.NoInternet = false;
 
       await Task.Delay(500);
-      RegistrationViewModel.Instance.IsWatingForActivation = true;
+      RegistrationViewModel.Instance.IsWaitingForActivation = true;
 
       if (await RequestActivationLink())
       {
@@ -207,7 +207,7 @@ namespace AbRegistration.ViewModel
           program.LiteRegistration = await AbApi.Model.Api.LiteRegistrationApi.SendActivationLink(RegistrationViewModel.Instance.User,
             RegistrationViewModel.Instance.AppInformation, RegistrationViewModel.Instance.CultureInfo, program);
 
-          RegistrationViewModel.Instance.IsWatingForActivation = true;
+          RegistrationViewModel.Instance.IsWaitingForActivation = true;
           RegistrationViewModel.Instance.IsChecking--;
 
           RegistrationApi.StoreRegistration();
@@ -233,14 +233,14 @@ namespace AbRegistration.ViewModel
       }
       _checkForActivation = true;
       int counter = 0;
-      while (RegistrationViewModel.Instance.IsWatingForActivation)
+      while (RegistrationViewModel.Instance.IsWaitingForActivation)
       {
         try
         {
           if (await AbApi.Model.Api.LiteRegistrationApi.IsApplicationActivatedForUser(RegistrationViewModel.Instance.User.Email,
             RegistrationViewModel.Instance.AppInformation, RegistrationViewModel.Instance.CultureInfo))
           {
-            RegistrationViewModel.Instance.IsWatingForActivation = false;
+            RegistrationViewModel.Instance.IsWaitingForActivation = false;
             _checkForActivation = false;
             LiteRegistrationSuccess();
             break;
@@ -309,10 +309,10 @@ namespace AbRegistration.ViewModel
     private static void CloseTimerOnElapsed(object sender,
       System.Timers.ElapsedEventArgs elapsedEventArgs)
     {
-      ViewHelper.ExecuteOnGuiThread(CloseRegistraiton);
+      ViewHelper.ExecuteOnGuiThread(CloseRegistration);
     }
 
-    public static void CloseRegistraiton()
+    public static void CloseRegistration()
     {
       if (RegistrationViewModel.Instance.CloseTimer != null)
       {
@@ -326,7 +326,7 @@ namespace AbRegistration.ViewModel
       RegistrationApi.StoreRegistration();
       RegistrationApi.UpdateOrRegisterUser(RegistrationViewModel.Instance.User);
 
-      RegistrationViewModel.Instance.IsWatingForActivation = false;
+      RegistrationViewModel.Instance.IsWaitingForActivation = false;
       _registrationWindow?.Close();
       _registerProgramCts?.Cancel();
 

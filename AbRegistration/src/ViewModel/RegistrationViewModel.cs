@@ -68,18 +68,18 @@ namespace AbRegistration.ViewModel
       }
     }
 
-    private bool _isWatingForActivation;
-    public bool IsWatingForActivation
+    private bool _isWaitingForActivation;
+    public bool IsWaitingForActivation
     {
-      get { return _isWatingForActivation; }
+      get { return _isWaitingForActivation; }
       internal set
       {
-        if (value.Equals(_isWatingForActivation))
+        if (value.Equals(_isWaitingForActivation))
         {
           return;
         }
-        _isWatingForActivation = value;
-        OnPropertyChanged("IsWatingForActivation");
+        _isWaitingForActivation = value;
+        OnPropertyChanged("IsWaitingForActivation");
       }
     }
 
