@@ -197,7 +197,7 @@ public sealed class ConnectButton : Button
         UpdateTextBasedOnState();
         ApplyTextBlockStyles();
 
-        System.Windows.VisualStateManager.GoToState(this, this.ConnectionState.ToString(), false);
+        VisualStateManager.GoToState(this, this.ConnectionState.ToString(), false);
     }
 
     private static void OnStateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
