@@ -58,8 +58,7 @@ namespace BankingBrowser.Services
                     return HibpResult.Clean();
                 }
 
-                // HttpStatusCode in .NET Framework 4.8 has no member for 429, so a cast is needed.
-                if (response.StatusCode == (HttpStatusCode)429)
+                if (response.StatusCode == HttpStatusCode.TooManyRequests)
                 {
                     return HibpResult.RateLimited();
                 }

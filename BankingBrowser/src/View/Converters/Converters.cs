@@ -157,8 +157,8 @@ namespace BankingBrowser.View.Converters
             if (string.IsNullOrEmpty(content))
                 return false;
 
-            var span = Application.Current?.TryFindResource(langKey) as string;
-            return span is not null && string.Equals(content, span, StringComparison.Ordinal);
+            var label = Application.Current?.TryFindResource(langKey) as string;
+            return label is not null && string.Equals(content, label, StringComparison.Ordinal);
         }
     }
 

@@ -93,7 +93,7 @@ namespace BankingBrowser.View.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             bool active = value is bool && (bool)value;
-            return active ? (SolidColorBrush)Active : (SolidColorBrush)Inactive;
+            return active ? Active : Inactive;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

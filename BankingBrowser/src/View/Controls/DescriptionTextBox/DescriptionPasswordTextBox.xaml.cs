@@ -19,12 +19,12 @@ namespace BankingBrowser.View.Controls.DescriptionTextBox
         /// The hint is drawn as the PasswordBox background, because PasswordBox has no placeholder
         /// text of its own.
         /// </summary>
-        private VisualBrush b = new VisualBrush();
+        private VisualBrush hintBrush = new VisualBrush();
 
         public DescriptionPasswordTextBox()
         {
             InitializeComponent();
-            PasswordBox.Background = this.b;
+            PasswordBox.Background = this.hintBrush;
         }
 
         /// <summary>
@@ -63,15 +63,15 @@ namespace BankingBrowser.View.Controls.DescriptionTextBox
             // keeps the text at its natural size instead of scaling it to fill the box.
             set
             {
-                Label lable = new Label();
-                lable.HorizontalAlignment = HorizontalAlignment.Left;
-                lable.VerticalAlignment = VerticalAlignment.Center;
-                this.b.AlignmentX = AlignmentX.Left;
-                lable.Content = value;
-                this.b.Visual = lable;
+                Label label = new Label();
+                label.HorizontalAlignment = HorizontalAlignment.Left;
+                label.VerticalAlignment = VerticalAlignment.Center;
+                this.hintBrush.AlignmentX = AlignmentX.Left;
+                label.Content = value;
+                this.hintBrush.Visual = label;
                 description = value;
-                this.b.Opacity = 0.4;
-                this.b.Stretch = Stretch.None;
+                this.hintBrush.Opacity = 0.4;
+                this.hintBrush.Stretch = Stretch.None;
 
             }
         }
@@ -92,7 +92,7 @@ namespace BankingBrowser.View.Controls.DescriptionTextBox
         private void clearBackground()
         {
             // An opacity of 0 hides the hint but keeps the brush for later reuse.
-            this.b.Opacity = 0;
+            this.hintBrush.Opacity = 0;
 
         }
 
@@ -106,7 +106,7 @@ namespace BankingBrowser.View.Controls.DescriptionTextBox
           // set even after the box is cleared.
           if (!this.changed)
             {
-                this.b.Opacity = 0.4;
+                this.hintBrush.Opacity = 0.4;
             }
         }
 
