@@ -395,8 +395,8 @@ namespace BankingBrowser.ViewModel.ViewModels
                 Settings.Language = _language.SelectedLanguage.LanguageName;
 
             Settings.Version = BankingBrowser.Properties.Settings.Default.Version;
-            // Exports are always stamped with schema version 1.
-            Settings.SchemaVersion = 1;
+            // Exports are always stamped with the current schema version.
+            Settings.SchemaVersion = AppSettings.CurrentSchemaVersion;
         }
 
         private void NotifyImportedSettingsChanged()
