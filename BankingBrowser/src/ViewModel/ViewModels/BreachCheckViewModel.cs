@@ -398,9 +398,8 @@ public sealed class BreachCheckViewModel : BaseViewModel
             // itself.
             var elapsed = (int)(DateTime.UtcNow - _lastCheckTime).TotalSeconds;
             var remaining = Math.Max(0, CooldownDuration - elapsed);
-            var value = remaining;
-            Application.Current?.Dispatcher?.Invoke(() => CooldownSeconds = value);
-            if (value <= 0)
+            Application.Current?.Dispatcher?.Invoke(() => CooldownSeconds = remaining);
+            if (remaining <= 0)
                 _cooldownTimer?.Dispose();
         }, null, 1000, 1000);
     }
